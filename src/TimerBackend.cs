@@ -221,7 +221,7 @@ internal static class TimerBackend
 
     static UpdateInfo FindUpdate(string localVersion)
     {
-        var manifest = FetchText(UpdateManifestUrl, UpdateTimeout);
+        var manifest = FetchText(Environment.GetEnvironmentVariable("PPT_TIMER_UPDATE_MANIFEST") ?? UpdateManifestUrl, UpdateTimeout);
         var document = Json.Deserialize<Dictionary<string, object>>(manifest);
         var remote = UpdateUrlField(document, "version");
         var url = UpdateUrlField(document, "url");
