@@ -1032,7 +1032,7 @@ internal static class TimerBackend
         var extra = new List<object>();
         foreach (var entry in entries)
         {
-            try { var path = SharedPath(entry.Key, false); files[entry.Key] = new { id = entry.Key, name = Path.GetFileName(path), type = Types[Path.GetExtension(path)] }; }
+            try { var path = SharedPath(entry.Key, false); var item = new { id = entry.Key, name = Path.GetFileName(path), type = Types[Path.GetExtension(path)] }; if (entry.Value) files[entry.Key] = item; else extra.Add(item); }
             catch (IOException) { }
             catch (ArgumentException) { }
         }
