@@ -869,7 +869,7 @@ internal static class TimerBackend
             while (true)
             {
                 string emitted;
-                lock (StateLock) emitted = StateJson();
+                lock (StateLock) { Refresh(); emitted = StateJson(); }
                 if (!String.Equals(emitted, last, StringComparison.Ordinal))
                 {
                     var bytes = Encoding.UTF8.GetBytes("data: " + emitted + "\n\n");
