@@ -3,13 +3,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace TimerBackend.Tests;
@@ -50,14 +47,16 @@ sealed class Backend : IDisposable
         return home;
     }
 
-    public static Process Start(string home, params string[] args)
+    public static Process Start(string home, params string[] args) => Process.Start(Command(home, args));
+
+    public static ProcessStartInfo Command(string home, params string[] args)
     {
         var start = new ProcessStartInfo("mono") { WorkingDirectory = Path.Combine(Root, "stubs"), RedirectStandardOutput = true, UseShellExecute = false };
         start.ArgumentList.Add(Path.Combine(Root, "bin", "TimerBackend.exe"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["LOCALAPPDATA"] = home;
         start.Environment["XDG_DATA_HOME"] = home;
-        return Process.Start(start);
+        return start;
     }
 
     public static string StartupLog(string home)

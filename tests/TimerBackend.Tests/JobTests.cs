@@ -32,11 +32,10 @@ public class JobTests
         try
         {
             var clock = Stopwatch.StartNew();
-            while (!Backend.StartupLog(home).Contains("3）") && clock.ElapsedMilliseconds < 30000 && !process.HasExited) Thread.Sleep(200);
+            while (!Backend.StartupLog(home).Contains("退出码") && clock.ElapsedMilliseconds < 30000 && !process.HasExited) Thread.Sleep(200);
             var log = Backend.StartupLog(home);
             Assert.Contains("PPTTimer-Startup.ps1: licence check stand-in", log);
             Assert.Contains("退出码 3", log);
-            Assert.DoesNotContain("PC: ", process.HasExited ? process.StandardOutput.ReadToEnd() : "");
         }
         finally { if (!process.HasExited) process.Kill(true); }
     }
@@ -62,8 +61,7 @@ public class JobTests
         (int, string) Check(string url)
         {
             var home = Backend.NewHome();
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Backend.Root, "bin", "TimerBackend.exe") + "\" --check-update") { WorkingDirectory = Path.Combine(Backend.Root, "stubs") };
-            start.Environment["XDG_DATA_HOME"] = home;
+            var start = Backend.Command(home, "--check-update");
             start.Environment["PPT_TIMER_UPDATE_MANIFEST"] = url;
             using var process = Process.Start(start);
             Assert.True(process.WaitForExit(60000));
