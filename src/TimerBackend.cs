@@ -1335,7 +1335,7 @@ internal static class TimerBackend
                 {
                     var slot = Path.GetFileNameWithoutExtension(file);
                     int number;
-                    if (!int.TryParse(slot, out number) || number < 1 || number > 100) continue;
+                    if (!int.TryParse(slot, out number) || number < 1 || number > 10000) continue;
                     var metadata = new JavaScriptSerializer().Deserialize<SavedAsset>(File.ReadAllText(file));
                     if (metadata == null || metadata.Type != "image/png" && metadata.Type != "image/jpeg" && metadata.Type != "image/webp" || String.IsNullOrWhiteSpace(metadata.Name)) continue;
                     var bytes = File.ReadAllBytes(Path.Combine(folder, slot + MeetingAssetExtension(metadata.Type)));
