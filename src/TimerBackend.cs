@@ -84,8 +84,8 @@ internal static class TimerBackend
     static Appearance Defaults(bool floating) { return floating ? new Appearance{ text = "#153f68", background = "#f2f5f9", opacity = 95 } : new Appearance{ text = "#f3f5f3", background = "#182227", opacity = 100 }; }
     static bool Valid(Appearance style, bool floating) { return style != null && style.text != null && style.background != null && Hex.IsMatch(style.text) && Hex.IsMatch(style.background) && style.opacity >= (floating ? 20 : 0) && style.opacity <= 100; }
     static Appearance LoadAppearance(bool floating) { try { var emitted = File.ReadAllText(floating ? FloatFile : DisplayFile); Appearance value; if (floating) { var raw = Json.Deserialize<Dictionary<string, object>>(emitted); value = new Appearance { text = "#" + (Convert.ToInt32(raw["Text"], System.Globalization.CultureInfo.InvariantCulture) & 0xFFFFFF).ToString("x6"), background = "#" + (Convert.ToInt32(raw["Background"], System.Globalization.CultureInfo.InvariantCulture) & 0xFFFFFF).ToString("x6"), opacity = (int)Math.Round(Convert.ToDouble(raw["Opacity"], System.Globalization.CultureInfo.InvariantCulture) * 100) }; } else value = Json.Deserialize<Appearance>(emitted); if (Valid(value, floating)) return value; } catch (Exception ex) { if (!(ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is FormatException || ex is OverflowException || ex is InvalidCastException)) throw; } return Defaults(floating); }
-    static void SaveAppearance(string file, string content) { Directory.CreateDirectory(Data); var temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { File.WriteAllText(temporary, content); if (File.Exists(file)) File.Replace(temporary, file, null); else File.Move(temporary, file); } finally { File.Delete(temporary); } }
-    static void ChangeAppearance(NetworkStream response, string method, Uri url, bool floating) { if (method == "GET") { Send(response, 200, "application/json", Json.Serialize(floating ? FloatStyle : DisplayStyle)); return; } if (method != "POST") { Send(response, 404, "application/json", "{}"); return; } var query = HttpUtility.ParseQueryString(url.Query); var style = Defaults(floating); if (query["reset"] != "1") { int opacity; if (!int.TryParse(query["opacity"], out opacity)) { Send(response, 400, "application/json", "{}"); return; } style = new Appearance { text = query["text"], background = query["background"], opacity = opacity }; } if (!Valid(style, floating)) { Send(response, 400, "application/json", "{}"); return; } try { if (floating) { SaveAppearance(FloatFile, Json.Serialize(new { Text = unchecked((int)0xFF000000 | Convert.ToInt32(style.text.Substring(1), 16)), Background = unchecked((int)0xFF000000 | Convert.ToInt32(style.background.Substring(1), 16)), Opacity = style.opacity / 100.0 })); FloatStyle = style; } else { SaveAppearance(DisplayFile, Json.Serialize(style)); DisplayStyle = style; } } catch (IOException) { Send(response, 500, "application/json", "{}"); return; } catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; } Send(response, 200, "application/json", Json.Serialize(style)); }
+    static void SaveDataFile(string file, string content) { Directory.CreateDirectory(Data); var temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { File.WriteAllText(temporary, content); if (File.Exists(file)) File.Replace(temporary, file, null); else File.Move(temporary, file); } finally { File.Delete(temporary); } }
+    static void ChangeAppearance(NetworkStream response, string method, Uri url, bool floating) { if (method == "GET") { Send(response, 200, "application/json", Json.Serialize(floating ? FloatStyle : DisplayStyle)); return; } if (method != "POST") { Send(response, 404, "application/json", "{}"); return; } var query = HttpUtility.ParseQueryString(url.Query); var style = Defaults(floating); if (query["reset"] != "1") { int opacity; if (!int.TryParse(query["opacity"], out opacity)) { Send(response, 400, "application/json", "{}"); return; } style = new Appearance { text = query["text"], background = query["background"], opacity = opacity }; } if (!Valid(style, floating)) { Send(response, 400, "application/json", "{}"); return; } try { if (floating) { SaveDataFile(FloatFile, Json.Serialize(new { Text = unchecked((int)0xFF000000 | Convert.ToInt32(style.text.Substring(1), 16)), Background = unchecked((int)0xFF000000 | Convert.ToInt32(style.background.Substring(1), 16)), Opacity = style.opacity / 100.0 })); FloatStyle = style; } else { SaveDataFile(DisplayFile, Json.Serialize(style)); DisplayStyle = style; } } catch (IOException) { Send(response, 500, "application/json", "{}"); return; } catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; } Send(response, 200, "application/json", Json.Serialize(style)); }
     static string CreateToken() { var bytes = new byte[18]; using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) { random.GetBytes(bytes); } return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
     static void Refresh() { if (deadline.HasValue) { remaining = Math.Max(0, deadline.Value - Clock.Elapsed.TotalSeconds); if (remaining == 0) { deadline = null; blackout = blackoutEnabled; } } }
 
@@ -686,7 +686,7 @@ internal static class TimerBackend
                     case "remote-accent":
                         var accent = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"];
                         if (accent == null || !Hex.IsMatch(accent)) { Send(response, 400, "application/json", "{}"); return; }
-                        try { SaveAppearance(RemoteThemeFile, Json.Serialize(accent)); }
+                        try { SaveDataFile(RemoteThemeFile, Json.Serialize(accent)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         remoteAccent = accent;
@@ -711,7 +711,7 @@ internal static class TimerBackend
                         var changedHours = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"];
                         if (changedHours != "0" && changedHours != "1") { Send(response, 400, "application/json", "{}"); return; }
                         var showHoursValue = changedHours == "1";
-                        try { SaveAppearance(TimeFormatFile, Json.Serialize(showHoursValue)); }
+                        try { SaveDataFile(TimeFormatFile, Json.Serialize(showHoursValue)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         showHours = showHoursValue;
@@ -720,7 +720,7 @@ internal static class TimerBackend
                         var changedPresentationTimer = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"];
                         if (changedPresentationTimer != "0" && changedPresentationTimer != "1") { Send(response, 400, "application/json", "{}"); return; }
                         var presentationTimer = changedPresentationTimer == "1";
-                        try { SaveAppearance(AutoPresentationTimerFile, Json.Serialize(presentationTimer)); }
+                        try { SaveDataFile(AutoPresentationTimerFile, Json.Serialize(presentationTimer)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         autoPresentationTimer = presentationTimer;
@@ -732,7 +732,7 @@ internal static class TimerBackend
                         if (documentId.Length > 0)
                         {
                             selectedDocument = documentId;
-                            try { SaveAppearance(SelectedDocumentFile, Json.Serialize(selectedDocument)); }
+                            try { SaveDataFile(SelectedDocumentFile, Json.Serialize(selectedDocument)); }
                             catch (IOException) { }
                             catch (UnauthorizedAccessException) { }
                         }
@@ -744,7 +744,7 @@ internal static class TimerBackend
                         {
                             // 非空 id 须可解析；空值同样持久化
                             if (chosenDocument.Length > 0) SharedPath(chosenDocument, false);
-                            SaveAppearance(SelectedDocumentFile, Json.Serialize(chosenDocument));
+                            SaveDataFile(SelectedDocumentFile, Json.Serialize(chosenDocument));
                         }
                         catch (ArgumentException) { Send(response, 400, "application/json", "{}"); return; }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
@@ -754,7 +754,7 @@ internal static class TimerBackend
                     case "player":
                         var changedPlayer = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"] ?? "";
                         if (changedPlayer != "auto" && changedPlayer != "powerpoint" && changedPlayer != "wps") { Send(response, 400, "application/json", "{}"); return; }
-                        try { SaveAppearance(PlayerFile, Json.Serialize(changedPlayer)); }
+                        try { SaveDataFile(PlayerFile, Json.Serialize(changedPlayer)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         player = changedPlayer;
@@ -780,7 +780,7 @@ internal static class TimerBackend
                         var changedVoice = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"];
                         if (changedVoice != "0" && changedVoice != "1") { Send(response, 400, "application/json", "{}"); return; }
                         var voiceValue = changedVoice == "1";
-                        try { SaveAppearance(VoiceCountdownFile, Json.Serialize(voiceValue)); }
+                        try { SaveDataFile(VoiceCountdownFile, Json.Serialize(voiceValue)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         voiceCountdown = voiceValue;
@@ -789,7 +789,7 @@ internal static class TimerBackend
                         var changedFlash = HttpUtility.ParseQueryString(requestUrl.Query)["minutes"];
                         if (changedFlash != "0" && changedFlash != "1") { Send(response, 400, "application/json", "{}"); return; }
                         var flashValue = changedFlash == "1";
-                        try { SaveAppearance(AutoFlashFile, Json.Serialize(flashValue)); }
+                        try { SaveDataFile(AutoFlashFile, Json.Serialize(flashValue)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         autoFlash = flashValue;
@@ -797,7 +797,7 @@ internal static class TimerBackend
                     case "auto-flash-seconds":
                         int changedFlashSeconds;
                         if (!int.TryParse(HttpUtility.ParseQueryString(requestUrl.Query)["minutes"], out changedFlashSeconds) || changedFlashSeconds < 1 || changedFlashSeconds > 3600) { Send(response, 400, "application/json", "{}"); return; }
-                        try { SaveAppearance(AutoFlashSecondsFile, Json.Serialize(changedFlashSeconds)); }
+                        try { SaveDataFile(AutoFlashSecondsFile, Json.Serialize(changedFlashSeconds)); }
                         catch (IOException) { Send(response, 500, "application/json", "{}"); return; }
                         catch (UnauthorizedAccessException) { Send(response, 500, "application/json", "{}"); return; }
                         autoFlashSeconds = changedFlashSeconds;
@@ -950,7 +950,7 @@ internal static class TimerBackend
 
     static void SavePlaylist(List<string> playlist)
     {
-        SaveAppearance(PlaylistFile, Json.Serialize(playlist.ToArray()));
+        SaveDataFile(PlaylistFile, Json.Serialize(playlist.ToArray()));
     }
 
     static string ResolveDocumentId(string identity)
@@ -1023,7 +1023,7 @@ internal static class TimerBackend
 
     static void SaveLibrary(Dictionary<string, bool> entries)
     {
-        SaveAppearance(LibraryFile, Json.Serialize(entries.Select(item => new object[] { item.Key, item.Value }).ToArray()));
+        SaveDataFile(LibraryFile, Json.Serialize(entries.Select(item => new object[] { item.Key, item.Value }).ToArray()));
     }
 
     static void SendLibrary(NetworkStream client, Dictionary<string, bool> entries)
@@ -1262,7 +1262,7 @@ internal static class TimerBackend
                         if (!IsPresentationFile(SharedPath(id, false))) { Send(client, 400, "application/json", "{\"error\":\"只有 PPT 文稿可以单独设置时长。\"}"); return; }
                         var durations = ReadDocumentDurations();
                         if (minutes == 0) durations.Remove(id); else durations[id] = minutes * 60;
-                        SaveAppearance(DocumentDurationsFile, Json.Serialize(durations));
+                        SaveDataFile(DocumentDurationsFile, Json.Serialize(durations));
                     }
                     break;
                 case "open":
@@ -1526,9 +1526,9 @@ internal static class TimerBackend
                     int warningValue;
                     if (!int.TryParse(query["warning"], out warningValue) || warningValue < 0 || warningValue > 59940 || !scenes.ContainsKey(name) && scenes.Count >= 100) { SceneError(stream, 400, "提醒时间无效，或情景数量已达上限。"); return; }
                     scenes[name] = new Scene { duration = duration, warning = warningValue };
-                    SaveAppearance(ScenesFile, Json.Serialize(scenes.Select(pair => new object[] { pair.Key, pair.Value }).ToArray()));
+                    SaveDataFile(ScenesFile, Json.Serialize(scenes.Select(pair => new object[] { pair.Key, pair.Value }).ToArray()));
                 }
-                else if (action == "delete" && scenes.Remove(name)) SaveAppearance(ScenesFile, Json.Serialize(scenes.Select(pair => new object[] { pair.Key, pair.Value }).ToArray()));
+                else if (action == "delete" && scenes.Remove(name)) SaveDataFile(ScenesFile, Json.Serialize(scenes.Select(pair => new object[] { pair.Key, pair.Value }).ToArray()));
                 else { SceneError(stream, 404, "找不到所选情景。"); return; }
             }
             else if (method != "GET" || uri.AbsolutePath != root) { SceneError(stream, 404, "操作不存在。"); return; }
@@ -1579,7 +1579,7 @@ internal static class TimerBackend
             reviewsValue = ReadReviews(json);
             reviewsValue.Insert(0, new { started = showStarted, pages = PageTimes.OrderBy(pair => pair.Key).Select(pair => new object[] { pair.Key, pair.Value }).ToArray() });
             showStarted = null; PageTimes.Clear();
-            try { SaveAppearance(ReviewsFile, json.Serialize(reviewsValue.Take(20).ToArray())); }
+            try { SaveDataFile(ReviewsFile, json.Serialize(reviewsValue.Take(20).ToArray())); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }
