@@ -190,7 +190,7 @@ internal static class TimerBackend
         return long.TryParse(version.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out number) ? number : 0;
     }
 
-    static string UpdateUrlField(Dictionary<string, object> source, string key)
+    static string ManifestField(Dictionary<string, object> source, string key)
     {
         object value;
         if (source == null || !source.TryGetValue(key, out value) || value == null) return "";
@@ -223,13 +223,13 @@ internal static class TimerBackend
     {
         var manifest = FetchText(Environment.GetEnvironmentVariable("PPT_TIMER_UPDATE_MANIFEST") ?? UpdateManifestUrl, UpdateTimeout);
         var document = Json.Deserialize<Dictionary<string, object>>(manifest);
-        var remote = UpdateUrlField(document, "version");
-        var url = UpdateUrlField(document, "url");
+        var remote = ManifestField(document, "version");
+        var url = ManifestField(document, "url");
         if (remote.Length == 0 || url.Length == 0) return null;
         Uri uri;
         if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps) return null;
         if (VersionNumber(remote) <= VersionNumber(localVersion)) return null;
-        return new UpdateInfo { Current = localVersion, Remote = remote, Url = uri.AbsoluteUri, Notes = UpdateUrlField(document, "notes") };
+        return new UpdateInfo { Current = localVersion, Remote = remote, Url = uri.AbsoluteUri, Notes = ManifestField(document, "notes") };
     }
 
     static bool AlreadyNotified(string version)
