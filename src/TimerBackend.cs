@@ -1029,18 +1029,18 @@ internal static class TimerBackend
     static void SendLibrary(NetworkStream client, Dictionary<string, bool> entries)
     {
         var files = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        var extra = new List<object>();
+        var removed = new List<object>();
         foreach (var entry in entries)
         {
-            try { var path = SharedPath(entry.Key, false); var item = new { id = entry.Key, name = Path.GetFileName(path), type = Types[Path.GetExtension(path)] }; if (entry.Value) files[entry.Key] = item; else extra.Add(item); }
+            try { var path = SharedPath(entry.Key, false); var item = new { id = entry.Key, name = Path.GetFileName(path), type = Types[Path.GetExtension(path)] }; if (entry.Value) files[entry.Key] = item; else removed.Add(item); }
             catch (IOException) { }
             catch (ArgumentException) { }
         }
-        var files2 = new List<object>();
+        var ordered = new List<object>();
         var playlist = ReadPlaylist(entries);
-        foreach (var id in playlist) if (files.ContainsKey(id)) { files2.Add(files[id]); files.Remove(id); }
-        files2.AddRange(files.Values);
-        Send(client, 200, "application/json", Json.Serialize(new { files = files2, removed = extra, receiving = receiving, durations = ReadDocumentDurations(), playlist = playlist, defaultDuration = defaultDuration }));
+        foreach (var id in playlist) if (files.ContainsKey(id)) { ordered.Add(files[id]); files.Remove(id); }
+        ordered.AddRange(files.Values);
+        Send(client, 200, "application/json", Json.Serialize(new { files = ordered, removed = removed, receiving = receiving, durations = ReadDocumentDurations(), playlist = playlist, defaultDuration = defaultDuration }));
     }
 
     static void Upload(NetworkStream client, string name, string header)
@@ -1176,8 +1176,8 @@ internal static class TimerBackend
                         SaveLibrary(entries);
                         if (action == "remove")
                         {
-                            var remaining = ReadPlaylist(entries);
-                            if (remaining.RemoveAll(sameId) > 0) SavePlaylist(remaining);
+                            var kept = ReadPlaylist(entries);
+                            if (kept.RemoveAll(sameId) > 0) SavePlaylist(kept);
                         }
                     }
                     break;
