@@ -1559,7 +1559,7 @@ internal static class TimerBackend
         var presenting = (bool)value && status.TryGetValue("presenting", out value) && value is bool && (bool)value;
         var slide = presenting && status.TryGetValue("slide", out slideValue) && slideValue is int ? (int)slideValue : -1;
         if (presenting && slide < 1) return;
-        long now; List<object> reviewsValue;
+        long now; List<object> reviews;
         lock (ReviewLock)
         {
             now = Clock.ElapsedMilliseconds;
@@ -1572,14 +1572,14 @@ internal static class TimerBackend
                 return;
             }
             if (showSlide == slide) return;
-            long seconds;
-            PageTimes.TryGetValue(showSlide, out seconds);
-            PageTimes[showSlide] = seconds + now - showSince;
+            long elapsed;
+            PageTimes.TryGetValue(showSlide, out elapsed);
+            PageTimes[showSlide] = elapsed + now - showSince;
             if (presenting) { showSlide = slide; showSince = now; return; }
-            reviewsValue = ReadReviews(json);
-            reviewsValue.Insert(0, new { started = showStarted, pages = PageTimes.OrderBy(pair => pair.Key).Select(pair => new object[] { pair.Key, pair.Value }).ToArray() });
+            reviews = ReadReviews(json);
+            reviews.Insert(0, new { started = showStarted, pages = PageTimes.OrderBy(pair => pair.Key).Select(pair => new object[] { pair.Key, pair.Value }).ToArray() });
             showStarted = null; PageTimes.Clear();
-            try { SaveDataFile(ReviewsFile, json.Serialize(reviewsValue.Take(20).ToArray())); }
+            try { SaveDataFile(ReviewsFile, json.Serialize(reviews.Take(20).ToArray())); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }
@@ -1588,21 +1588,21 @@ internal static class TimerBackend
     static void RespondReviews(NetworkStream stream)
     {
         var json = new JavaScriptSerializer();
-        object started;
+        object current;
         Dictionary<int, long> pages;
-        long seconds;
+        long elapsed;
         lock (ReviewLock)
         {
             var active = showStarted != null;
             if (active)
             {
                 pages = new Dictionary<int, long>(PageTimes);
-                pages.TryGetValue(showSlide, out seconds);
-                pages[showSlide] = seconds + Clock.ElapsedMilliseconds - showSince;
-                started = new { started = showStarted, current = true, pages = pages.OrderBy(pair => pair.Key).Select(pair => new object[] { pair.Key, pair.Value }) };
+                pages.TryGetValue(showSlide, out elapsed);
+                pages[showSlide] = elapsed + Clock.ElapsedMilliseconds - showSince;
+                current = new { started = showStarted, current = true, pages = pages.OrderBy(pair => pair.Key).Select(pair => new object[] { pair.Key, pair.Value }) };
             }
-            else started = null;
-            Send(stream, 200, "application/json", json.Serialize(new { current = started, reviews = ReadReviews(json) }));
+            else current = null;
+            Send(stream, 200, "application/json", json.Serialize(new { current = current, reviews = ReadReviews(json) }));
         }
     }
 }
