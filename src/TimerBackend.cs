@@ -398,10 +398,10 @@ internal static class TimerBackend
             ThreadPool.QueueUserWorkItem(delegate
             {
                 overlay.WaitForExit();
-                var pairingExit = overlay.ExitCode;
-                if (pairingExit != 0) ShowStartupError("悬浮窗异常退出（退出码 " + pairingExit + "）。请检查诊断日志。");
+                var overlayExit = overlay.ExitCode;
+                if (overlayExit != 0) ShowStartupError("悬浮窗异常退出（退出码 " + overlayExit + "）。请检查诊断日志。");
                 overlay.Dispose();
-                Environment.Exit(pairingExit);
+                Environment.Exit(overlayExit);
             });
         }
         while (true)
