@@ -424,10 +424,10 @@ internal static class TimerBackend
         var response = client.GetStream();
         for (var request = 0; request < 200; request++)
         {
-            var firstLine = request == 0 ? 1500 : 4000;
+            var headerTimeout = request == 0 ? 1500 : 4000;
             var clock = Stopwatch.StartNew();
             var header = new StringBuilder();
-            while (header.Length < 8192 && clock.ElapsedMilliseconds < firstLine)
+            while (header.Length < 8192 && clock.ElapsedMilliseconds < headerTimeout)
             {
                 int value;
                 try { value = response.ReadByte(); }
