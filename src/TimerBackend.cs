@@ -1314,11 +1314,10 @@ internal static class TimerBackend
     {
         var folder = MeetingAssetFolder(kind);
         Directory.CreateDirectory(folder);
-        var name = slot;
-        var path = Path.Combine(folder, name + MeetingAssetExtension(asset.Type));
+        var path = Path.Combine(folder, slot + MeetingAssetExtension(asset.Type));
         SaveMeetingFile(path, asset.Bytes);
         var metadata = new JavaScriptSerializer().Serialize(new SavedAsset { Type = asset.Type, Name = asset.Name });
-        SaveMeetingFile(Path.Combine(folder, name + ".json"), Encoding.UTF8.GetBytes(metadata));
+        SaveMeetingFile(Path.Combine(folder, slot + ".json"), Encoding.UTF8.GetBytes(metadata));
     }
 
     static void LoadMeetingAssets()
