@@ -1322,10 +1322,8 @@ internal static class TimerBackend
 
     static void LoadMeetingAssets()
     {
-        var names = new[] { "background", "speaker" };
-        for (var x = 0; x < names.Length; x++)
+        foreach (var kind in new[] { "background", "speaker" })
         {
-            var kind = names[x];
             var folder = MeetingAssetFolder(kind);
             if (!Directory.Exists(folder)) continue;
             foreach (var file in Directory.GetFiles(folder, "*.json"))
